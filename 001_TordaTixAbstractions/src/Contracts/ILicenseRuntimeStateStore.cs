@@ -7,7 +7,7 @@ namespace TordaTix.Abstractions.Contracts;
 /// </summary>
 public interface ILicenseRuntimeStateStore
 {
-    LicenseRuntimeState Load();
+    LicenseRuntimeState? Load();
 
     bool Save(LicenseRuntimeState state);
 

@@ -13,11 +13,11 @@ public interface IMouseFilterService
     /// Deferred calls carry their own millisecond timestamp because they run after the original
     /// event.
     /// </summary>
-    FilterDecision ProcessDeferredPress(
+    FilterDecision? ProcessDeferredPress(
         MouseButton button,
         long timestampMilliseconds);
 
-    FilterDecision ProcessDeferredRelease(
+    FilterDecision? ProcessDeferredRelease(
         MouseButton button,
         long timestampMilliseconds);
 }

@@ -4,7 +4,7 @@ namespace TordaTix.Abstractions.Contracts;
 
 public interface ISettingsStore
 {
-    AppState Load();
+    AppState? Load();
 
     /// <summary>
     /// Returns false when the state could not be written.

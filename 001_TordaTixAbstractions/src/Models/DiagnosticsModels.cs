@@ -1,5 +1,3 @@
-using TordaTix.Abstractions.Constants;
-
 namespace TordaTix.Abstractions.Models;
 
 

@@ -1,6 +1,17 @@
 namespace TordaTix.Abstractions.Models;
 
 /// <summary>
+/// One raw mouse event; moves and wheel ticks carry MouseButton.None.
+/// </summary>
+public sealed record MouseInputEvent(
+    long TimestampMilliseconds,
+    MouseAction Action,
+    MouseButton Button,
+    int X,
+    int Y,
+    int WheelDelta = 0);
+
+/// <summary>
 /// None is the default, for events with no button such as moves.
 /// </summary>
 public enum MouseButton
@@ -9,7 +20,8 @@ public enum MouseButton
     Left,
     Right,
     Middle,
-    Wheel
+    Wheel,
+    X
 }
 
 public enum MouseAction

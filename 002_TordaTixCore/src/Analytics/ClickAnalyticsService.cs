@@ -53,23 +53,23 @@ public sealed class ClickAnalyticsService : IClickAnalyticsService
             switch (decision.Kind)
             {
                 // Counted only on press, so the matching release does not count the click twice.
-                case FilterDecisionKind.AllowedSlowClick:
-                case FilterDecisionKind.FirstClickAfterMouseReset:
-                    if (decision.Event.Action == MouseAction.ButtonDown)
+                case FilterDecisionKind.Allowed:
+                case FilterDecisionKind.AllowedAfterCompletedHold:
+                    if (decision.Event.Action == MouseAction.Down)
                     {
                         _allowedClickCount++;
                     }
 
                     break;
 
-                // Counted on every AllowedDoubleClick decision, with no check on press or release.
-                case FilterDecisionKind.AllowedDoubleClick:
+                // Counted on every AllowedAsRealDoubleClick decision, with no check on press or release.
+                case FilterDecisionKind.AllowedAsRealDoubleClick:
                     _allowedClickCount++;
                     _realDoubleClickCount++;
                     break;
             }
 
-            // Runs after the Kind switch, because BlockedFalseDouble also increments
+            // Runs after the Kind switch, because ReturnedAfterFalseDoubleClick also increments
             // _allowedClickCount there.
             TrackFalseDoubleMetrics(decision);
             TrackHoldMetrics(decision);
@@ -121,7 +121,7 @@ public sealed class ClickAnalyticsService : IClickAnalyticsService
             return;
         }
 
-        if (decision.Kind == FilterDecisionKind.AllowedFalseDouble)
+        if (decision.Kind == FilterDecisionKind.SuppressedAsFalseDoubleClick)
         {
             state.IsPending = true;
             return;
@@ -129,7 +129,7 @@ public sealed class ClickAnalyticsService : IClickAnalyticsService
 
         // The false double was blocked, yet the user's click still went through, so it is counted
         // as allowed.
-        if (decision.Kind == FilterDecisionKind.BlockedFalseDouble)
+        if (decision.Kind == FilterDecisionKind.ReturnedAfterFalseDoubleClick)
         {
             state.IsPending = false;
             _allowedClickCount++;
@@ -138,14 +138,14 @@ public sealed class ClickAnalyticsService : IClickAnalyticsService
 
         // A blocked double click that follows an allowed false double is counted as one filtered
         // false double.
-        if (decision.Kind == FilterDecisionKind.BlockedDoubleClick && state.IsPending)
+        if (decision.Kind == FilterDecisionKind.SuppressedFalseDoubleClickUp && state.IsPending)
         {
             _filteredFalseDoubleClickCount++;
         }
 
         // Runs after the counting step above, so the pending flag is used once and then cleared by
         // any press or release.
-        if (decision.Event.Action is MouseAction.ButtonUp or MouseAction.ButtonDown)
+        if (decision.Event.Action is MouseAction.Up or MouseAction.Down)
         {
             state.IsPending = false;
         }
@@ -161,9 +161,9 @@ public sealed class ClickAnalyticsService : IClickAnalyticsService
 
         // An unblocked press starts a hold. A first click after a reset does not, so its release
         // is not measured from a stale start.
-        if (decision.Event.Action == MouseAction.ButtonDown &&
+        if (decision.Event.Action == MouseAction.Down &&
             decision.ShouldBlock == false &&
-            decision.Kind != FilterDecisionKind.FirstClickAfterMouseReset)
+            decision.Kind != FilterDecisionKind.AllowedAfterCompletedHold)
         {
             holdState.IsActive = true;
             holdState.StartedAtMilliseconds = decision.Event.TimestampMilliseconds;
@@ -177,7 +177,7 @@ public sealed class ClickAnalyticsService : IClickAnalyticsService
 
         // A blocked continuation that has an interval counts as one corrected drag, and the hold
         // stays open.
-        if (decision.Kind == FilterDecisionKind.BlockedHoldContinuation &&
+        if (decision.Kind == FilterDecisionKind.SuppressedDuringDragProtection &&
             decision.IntervalSinceLastUpMilliseconds is not null)
         {
             _correctedDragCount++;
@@ -187,8 +187,8 @@ public sealed class ClickAnalyticsService : IClickAnalyticsService
         // The hold ends on an unblocked release or on an unexpected continuation. Its duration is
         // measured only after that.
         var completesHold =
-            decision.Kind == FilterDecisionKind.UnexpectedHoldContinuation ||
-            (decision.Event.Action == MouseAction.ButtonUp && decision.ShouldBlock == false);
+            decision.Kind == FilterDecisionKind.ReleasedDragProtection ||
+            (decision.Event.Action == MouseAction.Up && decision.ShouldBlock == false);
 
         if (!completesHold)
         {

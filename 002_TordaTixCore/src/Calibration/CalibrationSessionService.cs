@@ -26,7 +26,7 @@ public sealed class CalibrationSessionService : ICalibrationSessionService
         TargetSampleCount: 0,
         CapturedSampleCount: 0,
         SuspectedBounceSampleCount: 0,
-        QualifiedSampleCount: 0,
+        RealDoubleClickSampleCount: 0,
         Recommendation: null);
 
     public CalibrationSessionService(
@@ -54,7 +54,7 @@ public sealed class CalibrationSessionService : ICalibrationSessionService
                 TargetSampleCount: effectiveTargetSampleCount,
                 CapturedSampleCount: 0,
                 SuspectedBounceSampleCount: 0,
-                QualifiedSampleCount: 0,
+                RealDoubleClickSampleCount: 0,
                 Recommendation: null);
 
             return _state;
@@ -97,15 +97,15 @@ public sealed class CalibrationSessionService : ICalibrationSessionService
             if (decision.Event.Button == _state.Button)
             {
                 // Keeps the interval instead of sampling it now. It is only recorded if a
-                // BlockedDoubleClick on the same button follows.
-                if (decision.Kind == FilterDecisionKind.AllowedFalseDouble &&
+                // SuppressedFalseDoubleClickUp on the same button follows.
+                if (decision.Kind == FilterDecisionKind.SuppressedAsFalseDoubleClick &&
                     decision.IntervalSinceLastUpMilliseconds is > 0 and var falseIntervalMilliseconds)
                 {
                     _pendingFalseDoubleIntervalMilliseconds = falseIntervalMilliseconds;
                     return;
                 }
 
-                if (decision.Kind == FilterDecisionKind.BlockedFalseDouble)
+                if (decision.Kind == FilterDecisionKind.ReturnedAfterFalseDoubleClick)
                 {
                     _pendingFalseDoubleIntervalMilliseconds = null;
                     return;
@@ -113,7 +113,7 @@ public sealed class CalibrationSessionService : ICalibrationSessionService
 
                 // The allowed false double was followed by a blocked double click, so the pending
                 // interval counts as one sample.
-                if (decision.Kind == FilterDecisionKind.BlockedDoubleClick &&
+                if (decision.Kind == FilterDecisionKind.SuppressedFalseDoubleClickUp &&
                     _pendingFalseDoubleIntervalMilliseconds is { } candidateInterval)
                 {
                     _capturedIntervals.Add(candidateInterval);
@@ -125,7 +125,7 @@ public sealed class CalibrationSessionService : ICalibrationSessionService
 
                 // Any other press or release on the button ends the pairing, so a stale pending
                 // interval is never matched later.
-                if (decision.Event.Action is MouseAction.ButtonDown or MouseAction.ButtonUp)
+                if (decision.Event.Action is MouseAction.Down or MouseAction.Up)
                 {
                     _pendingFalseDoubleIntervalMilliseconds = null;
                 }
@@ -134,11 +134,11 @@ public sealed class CalibrationSessionService : ICalibrationSessionService
             // Only presses of the session button with a positive interval since the last release
             // are sampled. Hold continuations, first clicks after a reset and blocked false
             // doubles carry no usable interval.
-            if (decision.Event.Action != MouseAction.ButtonDown ||
+            if (decision.Event.Action != MouseAction.Down ||
                 decision.Event.Button != _state.Button ||
-                decision.Kind is FilterDecisionKind.BlockedHoldContinuation or
-                    FilterDecisionKind.FirstClickAfterMouseReset or
-                    FilterDecisionKind.BlockedFalseDouble ||
+                decision.Kind is FilterDecisionKind.SuppressedDuringDragProtection or
+                    FilterDecisionKind.AllowedAfterCompletedHold or
+                    FilterDecisionKind.ReturnedAfterFalseDoubleClick ||
                 decision.IntervalSinceLastUpMilliseconds is null or <= 0)
             {
                 return;
@@ -177,7 +177,7 @@ public sealed class CalibrationSessionService : ICalibrationSessionService
             TargetSampleCount: _state.TargetSampleCount,
             CapturedSampleCount: _capturedIntervals.Count,
             SuspectedBounceSampleCount: suspectedBounceSampleCount,
-            QualifiedSampleCount: qualifiedSampleCount < 0 ? 0 : qualifiedSampleCount,
+            RealDoubleClickSampleCount: qualifiedSampleCount < 0 ? 0 : qualifiedSampleCount,
             Recommendation: recommendation);
     }
 }

@@ -26,7 +26,7 @@ public sealed class ThresholdRecommendationService
                 RecommendedThresholdMilliseconds: currentThreshold,
                 CurrentThresholdMilliseconds: currentThreshold,
                 CapturedSampleCount: 0,
-                QualifiedSampleCount: 0);
+                SuspectedBounceSampleCount: 0);
         }
 
         // Intervals above the bounce upper bound are treated as deliberate clicks and left out of
@@ -48,7 +48,7 @@ public sealed class ThresholdRecommendationService
                 RecommendedThresholdMilliseconds: fallbackThreshold,
                 CurrentThresholdMilliseconds: currentThreshold,
                 CapturedSampleCount: intervals.Count,
-                QualifiedSampleCount: orderedIntervals.Length);
+                SuspectedBounceSampleCount: orderedIntervals.Length);
         }
 
         // Nearest-rank method. For 10 values, ceil(9) - 1 = 8, the ninth smallest. For 5 values,
@@ -67,7 +67,7 @@ public sealed class ThresholdRecommendationService
             RecommendedThresholdMilliseconds: recommendation,
             CurrentThresholdMilliseconds: currentThreshold,
             CapturedSampleCount: intervals.Count,
-            QualifiedSampleCount: orderedIntervals.Length);
+            SuspectedBounceSampleCount: orderedIntervals.Length);
     }
 
     private static int Clamp(int value, int minimum, int maximum)

@@ -34,9 +34,9 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
 
     private readonly Dictionary<DiagnosticsTarget, ButtonRuntimeState> _buttonStates = new()
     {
-        [DiagnosticsTarget.LeftButton] = new ButtonRuntimeState(),
-        [DiagnosticsTarget.RightButton] = new ButtonRuntimeState(),
-        [DiagnosticsTarget.MiddleButton] = new ButtonRuntimeState()
+        [DiagnosticsTarget.Left] = new ButtonRuntimeState(),
+        [DiagnosticsTarget.Right] = new ButtonRuntimeState(),
+        [DiagnosticsTarget.Middle] = new ButtonRuntimeState()
     };
 
     private readonly WheelRuntimeState _wheelState = new();
@@ -179,7 +179,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
 
             // This resets the press and hidden-release tracking, so the hold counts start from the
             // next press.
-            if (issueKind == DiagnosticsIssueKind.ExcessHoldTime &&
+            if (issueKind == DiagnosticsIssueKind.HoldDrop &&
                 _buttonStates.TryGetValue(target, out ButtonRuntimeState? holdState))
             {
                 holdState.IsDown = false;
@@ -260,10 +260,10 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
         // A down blocked by the double-click filter is counted as a hold drop only while drag fix
         // is on and the gap since the last up is within the hold-time limit. The down branch below
         // skips blocked downs, so the same gap is never counted twice.
-        if (decision.Kind == FilterDecisionKind.BlockedByDoubleClickFilter &&
+        if (decision.Kind == FilterDecisionKind.SuppressedDuringDragProtection &&
             decision.IntervalSinceLastUpMilliseconds is long doubleClickInterval &&
             doubleClickInterval >= 0L &&
-            doubleClickInterval <= GetIssueCollectionLimit(target, DiagnosticsIssueKind.ExcessHoldTime) &&
+            doubleClickInterval <= GetIssueCollectionLimit(target, DiagnosticsIssueKind.HoldDrop) &&
             buttonSettings.IsDragFixEnabled)
         {
             aggregate = aggregate with
@@ -275,18 +275,18 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
 
         switch (decision.Event.Action)
         {
-            case MouseAction.ButtonDown:
+            case MouseAction.Down:
             {
                 if (buttonSettings.IsDragFixEnabled &&
                     state.PendingPhysicalReleaseTimestampMilliseconds is long pendingPhysicalUpTimestamp)
                 {
                     // This is the gap between the hidden release and the next physical down. For
                     // example, a release hidden at 1000 and a down at 1030 record a 30 ms hold
-                    // drop, but only if 30 does not exceed the ExcessHoldTime limit.
+                    // drop, but only if 30 does not exceed the HoldDrop limit.
                     long holdDropInterval = decision.Event.TimestampMilliseconds - pendingPhysicalUpTimestamp;
-                    if (decision.Kind != FilterDecisionKind.BlockedByDoubleClickFilter &&
+                    if (decision.Kind != FilterDecisionKind.SuppressedDuringDragProtection &&
                         holdDropInterval >= 0L &&
-                        holdDropInterval <= GetIssueCollectionLimit(target, DiagnosticsIssueKind.ExcessHoldTime))
+                        holdDropInterval <= GetIssueCollectionLimit(target, DiagnosticsIssueKind.HoldDrop))
                     {
                         aggregate = aggregate with
                         {
@@ -328,7 +328,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
                 break;
             }
 
-            case MouseAction.ButtonUp:
+            case MouseAction.Up:
             {
                 if (state.PendingFalseDoubleDownTimestampMilliseconds is long pendingDownTimestamp &&
                     state.PendingFalseDoubleIntervalMilliseconds is int falseDoubleIntervalMilliseconds)
@@ -363,7 +363,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
                     return;
                 }
 
-                if (decision.Kind == FilterDecisionKind.BlockedByDoubleClickFilter)
+                if (decision.Kind == FilterDecisionKind.SuppressedDuringDragProtection)
                 {
                     // An up blocked during a tracked press is treated as a physical release that
                     // was hidden from the system. Its time is kept so the next down can measure
@@ -389,7 +389,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
 
                 // After a suppressed physical up the hidden-release time is kept, so the next down
                 // can still be measured against it.
-                if (decision.Kind != FilterDecisionKind.SuppressedPhysicalUpAfterDrag)
+                if (decision.Kind != FilterDecisionKind.ReleasedDragProtection)
                 {
                     state.PendingPhysicalReleaseTimestampMilliseconds = null;
                 }
@@ -617,7 +617,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
         DiagnosticsIssueSnapshot? falseDoubleClickIssue = issues.FirstOrDefault(
             issue => issue.IssueKind == DiagnosticsIssueKind.FalseDoubleClick);
         DiagnosticsIssueSnapshot? excessHoldTimeIssue = issues.FirstOrDefault(
-            issue => issue.IssueKind == DiagnosticsIssueKind.ExcessHoldTime);
+            issue => issue.IssueKind == DiagnosticsIssueKind.HoldDrop);
 
         bool isDragFixEnabled = _settingsService.GetCurrent().GetButtonSettings(GetMouseButton(target)).IsDragFixEnabled;
         // Hold sessions add to the combined denominator only while drag fix is on, matching the
@@ -689,35 +689,35 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
         DateOnly endDay = days.Length == 0 ? startDay : days[^1];
         DiagnosticsIssueKind[] issueKinds = target == DiagnosticsTarget.Wheel
             ? [DiagnosticsIssueKind.ReverseWheel]
-            : [DiagnosticsIssueKind.FalseDoubleClick, DiagnosticsIssueKind.ExcessHoldTime];
+            : [DiagnosticsIssueKind.FalseDoubleClick, DiagnosticsIssueKind.HoldDrop];
 
         Dictionary<DiagnosticsIssueKind, DiagnosticsIssueSnapshot> snapshots = issueKinds
             .Select(issue => BuildIssueSnapshot(target, issue, startDay, endDay))
             .ToDictionary(snapshot => snapshot.IssueKind);
 
-        if (target != DiagnosticsTarget.Wheel && snapshots.TryGetValue(DiagnosticsIssueKind.ExcessHoldTime, out DiagnosticsIssueSnapshot? holdIssue))
+        if (target != DiagnosticsTarget.Wheel && snapshots.TryGetValue(DiagnosticsIssueKind.HoldDrop, out DiagnosticsIssueSnapshot? holdIssue))
         {
             Dictionary<int, int> bounceIntervals = BuildMergedIntervals(target, DiagnosticsIssueKind.FalseDoubleClick);
-            Dictionary<int, int> holdIntervals = BuildMergedIntervals(target, DiagnosticsIssueKind.ExcessHoldTime);
+            Dictionary<int, int> holdIntervals = BuildMergedIntervals(target, DiagnosticsIssueKind.HoldDrop);
             IReadOnlyList<int> potentialFalsePositiveIntervals = GetPotentialFalsePositiveIntervals(bounceIntervals, holdIntervals);
             // Hold gaps that also appear as bounce gaps may be bounces rather than drag drops.
             // Removing them gives a timeout that does not swallow real double clicks.
             Dictionary<int, int> safeHoldIntervals = BuildSafeHoldIntervals(holdIntervals, potentialFalsePositiveIntervals);
-            int collectionLimitMilliseconds = GetIssueCollectionLimit(target, DiagnosticsIssueKind.ExcessHoldTime);
+            int collectionLimitMilliseconds = GetIssueCollectionLimit(target, DiagnosticsIssueKind.HoldDrop);
             int? recommendedValue = BuildIssueRecommendation(
-                DiagnosticsIssueKind.ExcessHoldTime,
+                DiagnosticsIssueKind.HoldDrop,
                 holdIntervals,
                 collectionLimitMilliseconds)
                 .RecommendedValueMilliseconds;
             int? recommendedStart = BuildIssueRecommendation(
-                DiagnosticsIssueKind.ExcessHoldTime,
+                DiagnosticsIssueKind.HoldDrop,
                 safeHoldIntervals,
                 collectionLimitMilliseconds)
                 .RecommendedValueMilliseconds;
 
             // The timeout built from the filtered gaps becomes the normal recommendation. The one
             // built from all gaps becomes the aggressive recommendation.
-            snapshots[DiagnosticsIssueKind.ExcessHoldTime] = holdIssue with
+            snapshots[DiagnosticsIssueKind.HoldDrop] = holdIssue with
             {
                 RecommendedValueMilliseconds = recommendedStart,
                 AggressiveRecommendedValueMilliseconds = recommendedValue,
@@ -852,7 +852,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
 
         ButtonFilterSettings buttonSettings = settings.GetButtonSettings(GetMouseButton(target));
         DiagnosticsIssueSnapshot? bounceIssue = issues.FirstOrDefault(issue => issue.IssueKind == DiagnosticsIssueKind.FalseDoubleClick);
-        DiagnosticsIssueSnapshot? holdIssue = issues.FirstOrDefault(issue => issue.IssueKind == DiagnosticsIssueKind.ExcessHoldTime);
+        DiagnosticsIssueSnapshot? holdIssue = issues.FirstOrDefault(issue => issue.IssueKind == DiagnosticsIssueKind.HoldDrop);
         int? recommendedRangeStart = bounceIssue is { HasEnoughData: true, ErrorCount: > 0 }
             ? bounceIssue.RecommendedStartMilliseconds
             : null;
@@ -939,25 +939,25 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
     /// bounce samples.
     /// </summary>
     private static bool ShouldCountButtonDownSample(FilterDecision decision) =>
-        decision.Event.Action == MouseAction.ButtonDown &&
-        decision.Kind != FilterDecisionKind.BlockedByDoubleClickFilter &&
-        decision.Kind != FilterDecisionKind.DelayedAfterRecognizedDrag &&
-        decision.Kind != FilterDecisionKind.SuppressedSyntheticDownAfterDrag;
+        decision.Event.Action == MouseAction.Down &&
+        decision.Kind != FilterDecisionKind.SuppressedDuringDragProtection &&
+        decision.Kind != FilterDecisionKind.ReturnedAfterFalseDoubleClick &&
+        decision.Kind != FilterDecisionKind.AllowedAfterCompletedHold;
 
     /// <summary>
     /// A hold session starts only from a down that reached the system undelayed.
     /// </summary>
     private static bool ShouldStartHoldSession(FilterDecision decision) =>
-        decision.Event.Action == MouseAction.ButtonDown &&
+        decision.Event.Action == MouseAction.Down &&
         !decision.ShouldBlock &&
-        decision.Kind != FilterDecisionKind.RangeFilterBlocked &&
-        decision.Kind != FilterDecisionKind.DelayedAfterRecognizedDrag;
+        decision.Kind != FilterDecisionKind.SuppressedAsFalseDoubleClick &&
+        decision.Kind != FilterDecisionKind.ReturnedAfterFalseDoubleClick;
 
     private static bool ShouldTrackFalseDoubleCandidate(FilterDecision decision) =>
-        decision.Event.Action == MouseAction.ButtonDown &&
-        decision.Kind != FilterDecisionKind.BlockedByDoubleClickFilter &&
-        decision.Kind != FilterDecisionKind.DelayedAfterRecognizedDrag &&
-        decision.Kind != FilterDecisionKind.SuppressedSyntheticDownAfterDrag;
+        decision.Event.Action == MouseAction.Down &&
+        decision.Kind != FilterDecisionKind.SuppressedDuringDragProtection &&
+        decision.Kind != FilterDecisionKind.ReturnedAfterFalseDoubleClick &&
+        decision.Kind != FilterDecisionKind.AllowedAfterCompletedHold;
 
     /// <summary>
     /// Without the button filter, a press of up to 150 ms after a fast re-press is treated as
@@ -1063,7 +1063,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
         return issueKind switch
         {
             DiagnosticsIssueKind.FalseDoubleClick => aggregate.ButtonDownCount,
-            DiagnosticsIssueKind.ExcessHoldTime => aggregate.HoldSessionCount,
+            DiagnosticsIssueKind.HoldDrop => aggregate.HoldSessionCount,
             DiagnosticsIssueKind.ReverseWheel => aggregate.WheelTickCount,
             _ => 0
         };
@@ -1084,7 +1084,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
         return issueKind switch
         {
             DiagnosticsIssueKind.FalseDoubleClick => aggregate.FalseDoubleClickCount,
-            DiagnosticsIssueKind.ExcessHoldTime => aggregate.HoldDropCount,
+            DiagnosticsIssueKind.HoldDrop => aggregate.HoldDropCount,
             DiagnosticsIssueKind.ReverseWheel => aggregate.ReverseWheelCount,
             _ => 0
         };
@@ -1095,7 +1095,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
         return issueKind switch
         {
             DiagnosticsIssueKind.FalseDoubleClick => aggregate.FalseDoubleClickIntervals,
-            DiagnosticsIssueKind.ExcessHoldTime => aggregate.HoldDropIntervals,
+            DiagnosticsIssueKind.HoldDrop => aggregate.HoldDropIntervals,
             DiagnosticsIssueKind.ReverseWheel => aggregate.ReverseWheelIntervals,
             _ => new Dictionary<int, int>()
         };
@@ -1147,7 +1147,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
         int minimumProblemInterval = orderedPairs[0].Key;
         int maximumProblemInterval = orderedPairs[^1].Key;
 
-        if (issueKind == DiagnosticsIssueKind.ExcessHoldTime)
+        if (issueKind == DiagnosticsIssueKind.HoldDrop)
         {
             // The hold timeout is one past the longest drop, capped by the collection limit. For
             // example, a longest drop of 120 ms with a limit of 100 gives 100.
@@ -1217,7 +1217,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
 
         if (_settingsService.GetCurrent().GetButtonSettings(GetMouseButton(target)).IsDragFixEnabled)
         {
-            holdDurationSampleCount = issues.FirstOrDefault(issue => issue.IssueKind == DiagnosticsIssueKind.ExcessHoldTime)?.SampleCount ?? 0;
+            holdDurationSampleCount = issues.FirstOrDefault(issue => issue.IssueKind == DiagnosticsIssueKind.HoldDrop)?.SampleCount ?? 0;
         }
 
         return falseDoubleSampleCount + holdDurationSampleCount;
@@ -1298,7 +1298,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
             : new[]
             {
                 DiagnosticsIssueKind.FalseDoubleClick,
-                DiagnosticsIssueKind.ExcessHoldTime
+                DiagnosticsIssueKind.HoldDrop
             })
             .ToDictionary(issueKind => issueKind, _ => NormalizeIssueCollectionLimit(_issueUpperBoundMilliseconds));
     }
@@ -1336,7 +1336,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
                 FalseDoubleClickCount = 0,
                 FalseDoubleClickIntervals = new Dictionary<int, int>()
             },
-            DiagnosticsIssueKind.ExcessHoldTime => aggregate with
+            DiagnosticsIssueKind.HoldDrop => aggregate with
             {
                 HoldSessionCount = 0,
                 HoldDropCount = 0,
@@ -1394,7 +1394,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
 
         if (populatedPoints.All(point => point.ErrorCount == 0))
         {
-            return DiagnosticsTrend.Recovered;
+            return DiagnosticsTrend.Perfect;
         }
 
         // Fewer than four populated days are too few to split into halves, so any errors give a
@@ -1457,12 +1457,12 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
     {
         if (wheelDelta > 0)
         {
-            return WheelDirection.ScrollUp;
+            return WheelDirection.Up;
         }
 
         if (wheelDelta < 0)
         {
-            return WheelDirection.ScrollDown;
+            return WheelDirection.Down;
         }
 
         return WheelDirection.None;
@@ -1473,13 +1473,13 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
         switch (button)
         {
             case MouseButton.Left:
-                target = DiagnosticsTarget.LeftButton;
+                target = DiagnosticsTarget.Left;
                 return true;
             case MouseButton.Right:
-                target = DiagnosticsTarget.RightButton;
+                target = DiagnosticsTarget.Right;
                 return true;
             case MouseButton.Middle:
-                target = DiagnosticsTarget.MiddleButton;
+                target = DiagnosticsTarget.Middle;
                 return true;
             default:
                 target = default;
@@ -1491,9 +1491,9 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
     {
         return target switch
         {
-            DiagnosticsTarget.LeftButton => MouseButton.Left,
-            DiagnosticsTarget.RightButton => MouseButton.Right,
-            DiagnosticsTarget.MiddleButton => MouseButton.Middle,
+            DiagnosticsTarget.Left => MouseButton.Left,
+            DiagnosticsTarget.Right => MouseButton.Right,
+            DiagnosticsTarget.Middle => MouseButton.Middle,
             _ => MouseButton.None
         };
     }

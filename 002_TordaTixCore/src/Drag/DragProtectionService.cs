@@ -79,10 +79,10 @@ public sealed class DragProtectionService
             state.IsDragProtected = true;
             // Only the first button that newly activates on this move is reported. Any later
             // pressed buttons are not checked until the next move.
-            return FilterDecision.Allow(mouseEvent, FilterDecisionKind.DragProtectionActivated);
+            return FilterDecision.Allow(mouseEvent, FilterDecisionKind.EnteredDragProtection);
         }
 
-        return FilterDecision.Allow(mouseEvent, FilterDecisionKind.MouseMoveAllowed);
+        return FilterDecision.Allow(mouseEvent, FilterDecisionKind.Allowed);
     }
 
     internal FilterDecision HandleProtectedUp(
@@ -112,7 +112,7 @@ public sealed class DragProtectionService
                 settings.DragReleaseTimeoutMilliseconds - (int)timeoutElapsedMilliseconds;
             return FilterDecision.Block(
                 mouseEvent,
-                FilterDecisionKind.BlockedDuplicateEvent,
+                FilterDecisionKind.SuppressedDuringDragProtection,
                 pressDurationMilliseconds: pressDurationMilliseconds,
                 deferredRelease: new DeferredMouseButtonRelease(
                     mouseEvent.Button,
@@ -126,7 +126,7 @@ public sealed class DragProtectionService
         state.LastCompletedHoldUpTimestampMilliseconds = null;
         return FilterDecision.Block(
             mouseEvent,
-            FilterDecisionKind.BlockedDuplicateEvent,
+            FilterDecisionKind.SuppressedDuringDragProtection,
             pressDurationMilliseconds: pressDurationMilliseconds,
             deferredRelease: new DeferredMouseButtonRelease(
                 mouseEvent.Button,
@@ -144,7 +144,7 @@ public sealed class DragProtectionService
         {
             return FilterDecision.Block(
                 mouseEvent,
-                FilterDecisionKind.BlockedDuplicateEvent);
+                FilterDecisionKind.SuppressedDuringDragProtection);
         }
 
         // The gap runs from the held-back release to this press. A gap equal to the timeout still
@@ -170,7 +170,7 @@ public sealed class DragProtectionService
         state.SegmentDownTimestampMilliseconds = mouseEvent.TimestampMilliseconds;
         return FilterDecision.Block(
             mouseEvent,
-            FilterDecisionKind.BlockedDuplicateEvent,
+            FilterDecisionKind.SuppressedDuringDragProtection,
             interpressGapMilliseconds,
             null,
             null,
@@ -332,12 +332,12 @@ public sealed class DragProtectionService
         return FilterDecision.Allow(
             new MouseInputEvent(
                 releaseTimestampMilliseconds,
-                MouseAction.ButtonUp,
+                MouseAction.Up,
                 button,
                 0,
                 0,
                 0),
-            FilterDecisionKind.DeferredDragReleaseAllowed,
+            FilterDecisionKind.ReleasedDragProtection,
             pressDurationMilliseconds: pressDurationMilliseconds);
     }
 }

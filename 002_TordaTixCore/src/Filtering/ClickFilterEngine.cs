@@ -90,7 +90,7 @@ public sealed class ClickFilterEngine : IMouseFilterService
         var restoredDelayMilliseconds = Math.Max(0, timestampMilliseconds - pendingSyntheticPressTimestamp);
         var restoredDecision = FilterDecision.Allow(
             restoredEvent,
-            FilterDecisionKind.RestoredPressAllowed,
+            FilterDecisionKind.ReturnedAfterFalseDoubleClick,
             intervalSinceLastUpMilliseconds: pendingSyntheticPressIntervalSinceLastUpMilliseconds,
             pressDurationMilliseconds: restoredDelayMilliseconds);
         return RegisterDecision(restoredDecision);
@@ -190,7 +190,7 @@ public sealed class ClickFilterEngine : IMouseFilterService
                 state.PendingFalseClickUpTimestampMilliseconds = null;
                 return FilterDecision.Block(
                     mouseEvent,
-                    FilterDecisionKind.BlockedByDragFix,
+                    FilterDecisionKind.SuppressedFalseDoubleClickUp,
                     pressDurationMilliseconds: mouseEvent.TimestampMilliseconds - pendingPressTimestamp,
                     activeButton: mouseEvent.Button);
             }
@@ -234,7 +234,7 @@ public sealed class ClickFilterEngine : IMouseFilterService
 
                 return FilterDecision.Block(
                     mouseEvent,
-                    FilterDecisionKind.BlockedByDragFix,
+                    FilterDecisionKind.SuppressedFalseDoubleClickUp,
                     pressDurationMilliseconds: mouseEvent.TimestampMilliseconds - pendingFalseClickUpTimestampMilliseconds);
             }
 
@@ -242,7 +242,7 @@ public sealed class ClickFilterEngine : IMouseFilterService
 
             return FilterDecision.Allow(
                 mouseEvent,
-                FilterDecisionKind.ClickAllowed,
+                FilterDecisionKind.Allowed,
                 pressDurationMilliseconds: pressDurationMilliseconds);
         }
 
@@ -280,7 +280,7 @@ public sealed class ClickFilterEngine : IMouseFilterService
             _dragProtectionService.TrackAllowedDown(mouseEvent, state);
             return FilterDecision.Allow(
                 mouseEvent,
-                FilterDecisionKind.DoubleClickBypassedAfterHold,
+                FilterDecisionKind.AllowedAfterCompletedHold,
                 intervalSinceLastUpMilliseconds: intervalSinceLastUpMilliseconds);
         }
 
@@ -294,13 +294,13 @@ public sealed class ClickFilterEngine : IMouseFilterService
             {
                 return FilterDecision.Allow(
                     mouseEvent,
-                    FilterDecisionKind.DoubleClickAllowed,
+                    FilterDecisionKind.AllowedAsRealDoubleClick,
                     intervalSinceLastUpMilliseconds: intervalSinceLastUpMilliseconds);
             }
 
             return FilterDecision.Allow(
                 mouseEvent,
-                FilterDecisionKind.ClickAllowed,
+                FilterDecisionKind.Allowed,
                 intervalSinceLastUpMilliseconds: intervalSinceLastUpMilliseconds);
         }
 
@@ -331,7 +331,7 @@ public sealed class ClickFilterEngine : IMouseFilterService
 
             return FilterDecision.Block(
                 mouseEvent,
-                FilterDecisionKind.ClickBlocked,
+                FilterDecisionKind.SuppressedAsFalseDoubleClick,
                 intervalSinceLastUpMilliseconds: intervalSinceLastUpMilliseconds,
                 deferredPress: new DeferredMouseButtonPress(mouseEvent.Button, buttonSettings.PressRestoreThresholdMilliseconds));
         }
@@ -342,13 +342,13 @@ public sealed class ClickFilterEngine : IMouseFilterService
         {
             return FilterDecision.Allow(
                 mouseEvent,
-                FilterDecisionKind.DoubleClickAllowed,
+                FilterDecisionKind.AllowedAsRealDoubleClick,
                 intervalSinceLastUpMilliseconds: intervalSinceLastUpMilliseconds);
         }
 
         return FilterDecision.Allow(
             mouseEvent,
-            FilterDecisionKind.ClickAllowed,
+            FilterDecisionKind.Allowed,
             intervalSinceLastUpMilliseconds: intervalSinceLastUpMilliseconds);
     }
 
@@ -381,7 +381,7 @@ public sealed class ClickFilterEngine : IMouseFilterService
         {
             return FilterDecision.Block(
                 mouseEvent,
-                FilterDecisionKind.WheelExtraTickBlocked,
+                FilterDecisionKind.SuppressedAsExtraWheelTick,
                 intervalSinceLastUpMilliseconds: tickIntervalMilliseconds);
         }
 
@@ -396,7 +396,7 @@ public sealed class ClickFilterEngine : IMouseFilterService
         {
             return FilterDecision.Block(
                 mouseEvent,
-                FilterDecisionKind.WheelReverseDirectionBlocked,
+                FilterDecisionKind.SuppressedAsReverseWheelTick,
                 intervalSinceLastUpMilliseconds: tickIntervalMilliseconds);
         }
 
@@ -407,7 +407,7 @@ public sealed class ClickFilterEngine : IMouseFilterService
 
         return FilterDecision.Allow(
             mouseEvent,
-            FilterDecisionKind.ClickAllowed,
+            FilterDecisionKind.Allowed,
             intervalSinceLastUpMilliseconds: tickIntervalMilliseconds);
     }
 
@@ -422,13 +422,13 @@ public sealed class ClickFilterEngine : IMouseFilterService
             {
                 return FilterDecision.Allow(
                     mouseEvent,
-                    FilterDecisionKind.DoubleClickAllowed,
+                    FilterDecisionKind.AllowedAsRealDoubleClick,
                     intervalSinceLastUpMilliseconds: intervalSinceLastUpMilliseconds);
             }
 
             return FilterDecision.Allow(
                 mouseEvent,
-                FilterDecisionKind.ClickAllowed,
+                FilterDecisionKind.Allowed,
                 intervalSinceLastUpMilliseconds: intervalSinceLastUpMilliseconds);
         }
 
@@ -438,11 +438,11 @@ public sealed class ClickFilterEngine : IMouseFilterService
             _dragProtectionService.TrackAllowedUp(mouseEvent, state, false);
             return FilterDecision.Allow(
                 mouseEvent,
-                FilterDecisionKind.ClickAllowed,
+                FilterDecisionKind.Allowed,
                 pressDurationMilliseconds: pressDurationMilliseconds);
         }
 
-        return FilterDecision.Allow(mouseEvent, FilterDecisionKind.ClickAllowed);
+        return FilterDecision.Allow(mouseEvent, FilterDecisionKind.Allowed);
     }
 
     private long? GetIntervalSinceLastAllowedWheelTick(long timestampMilliseconds)

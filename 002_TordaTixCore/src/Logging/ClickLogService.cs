@@ -177,17 +177,8 @@ public sealed partial class ClickLogService : IClickLogService
         }
     }
 
-    /// <summary>
-    /// Blocks from lock, aggressive or pro rules are always logged, even for events that would
-    /// otherwise be skipped, such as moves.
-    /// </summary>
     private static bool ShouldLog(FilterDecision decision)
     {
-        if (decision.Kind is FilterDecisionKind.LockViolation or FilterDecisionKind.AggressiveBlocked or FilterDecisionKind.ProBlocked)
-        {
-            return true;
-        }
-
         if (decision.Event.Action == MouseAction.Wheel)
         {
             return true;
@@ -278,8 +269,8 @@ public sealed partial class ClickLogService : IClickLogService
         // bounce would restart the hold timer.
         return entry.Event.Button != MouseButton.None &&
                entry.Event.Button != MouseButton.X &&
-               entry.DecisionKind != FilterDecisionKind.DuplicateDownBlocked &&
-               entry.DecisionKind != FilterDecisionKind.OrphanUpBlocked &&
+               entry.DecisionKind != FilterDecisionKind.SuppressedDuringDragProtection &&
+               entry.DecisionKind != FilterDecisionKind.SuppressedFalseDoubleClickUp &&
                entry.Event.Action == MouseAction.Down &&
                !entry.WasBlocked;
     }

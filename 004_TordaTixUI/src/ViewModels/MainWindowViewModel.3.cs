@@ -11,9 +11,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 {
     private void PopulateDiagnosticsSummary(DiagnosticsDetailSnapshot detail)
     {
-        var clickIssue = detail.Issues.FirstOrDefault(issue => issue.IssueKind == DiagnosticsIssueKind.DoubleClick);
-        var releaseIssue = detail.Issues.FirstOrDefault(issue => issue.IssueKind == DiagnosticsIssueKind.HoldRelease);
-        var wheelIssue = detail.Issues.FirstOrDefault(issue => issue.IssueKind == DiagnosticsIssueKind.WheelSchedule);
+        var clickIssue = detail.Issues.FirstOrDefault(issue => issue.IssueKind == DiagnosticsIssueKind.FalseDoubleClick);
+        var releaseIssue = detail.Issues.FirstOrDefault(issue => issue.IssueKind == DiagnosticsIssueKind.HoldDrop);
+        var wheelIssue = detail.Issues.FirstOrDefault(issue => issue.IssueKind == DiagnosticsIssueKind.ReverseWheel);
 
 
         // Without a wheel issue, even a wheel target falls through to the button layout below.
@@ -129,14 +129,14 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                                    .IsDragFixEnabled == true;
         // The order of this array is the order of the chart cards.
         var issueKinds = detail.Target == DiagnosticsTarget.Wheel
-            ? new[] { DiagnosticsIssueKind.WheelSchedule }
+            ? new[] { DiagnosticsIssueKind.ReverseWheel }
             : isDragFixEnabled
                 ? new[]
                 {
-                    DiagnosticsIssueKind.DoubleClick,
-                    DiagnosticsIssueKind.HoldRelease
+                    DiagnosticsIssueKind.FalseDoubleClick,
+                    DiagnosticsIssueKind.HoldDrop
                 }
-                : new[] { DiagnosticsIssueKind.DoubleClick };
+                : new[] { DiagnosticsIssueKind.FalseDoubleClick };
         foreach (var issueKind in issueKinds)
         {
             // A kind with no issue still gets a card, showing the no-data text.
@@ -333,7 +333,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     {
         // HoldRelease для мыши без включенного перетаска всё равно приходит в расчёт,
         // но в UI это подаётся как вкладка неприменимости, а не как система рекомендаций.
-        if (issue.IssueKind == DiagnosticsIssueKind.HoldRelease &&
+        if (issue.IssueKind == DiagnosticsIssueKind.HoldDrop &&
             SelectedDiagnosticsTarget is { } target &&
             target != DiagnosticsTarget.Wheel &&
             _settingsService?.GetCurrent()
@@ -445,7 +445,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     private string BuildDiagnosticsIssueWarningText(DiagnosticsIssueSnapshot issue)
     {
         // The possible-bounce warning applies only to hold-release issues.
-        if (issue.IssueKind != DiagnosticsIssueKind.HoldRelease ||
+        if (issue.IssueKind != DiagnosticsIssueKind.HoldDrop ||
             issue.PotentialFalsePositiveIntervals.Count == 0)
         {
             return string.Empty;
@@ -476,11 +476,11 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         {
             // Double-click and wheel recommendations need both range ends. Otherwise they fall
             // through to the empty result below.
-            case DiagnosticsIssueKind.DoubleClick
+            case DiagnosticsIssueKind.FalseDoubleClick
                 when issue.RecommendedStartMilliseconds is not null &&
                      issue.RecommendedEndMilliseconds is not null:
                 return BuildDiagnosticsDoubleClickRecommendationText(issue);
-            case DiagnosticsIssueKind.WheelSchedule
+            case DiagnosticsIssueKind.ReverseWheel
                 when issue.RecommendedStartMilliseconds is not null &&
                      issue.RecommendedEndMilliseconds is not null:
                 return (string.Format(
@@ -488,7 +488,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     Text("DiagnosticsWheelRecommendationFormat"),
                     issue.RecommendedStartMilliseconds.Value,
                     issue.RecommendedEndMilliseconds.Value), string.Empty);
-            case DiagnosticsIssueKind.HoldRelease:
+            case DiagnosticsIssueKind.HoldDrop:
                 return BuildDiagnosticsHoldRecommendationText(issue, recommendation);
         }
 
@@ -579,9 +579,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     {
         return issueKind switch
         {
-            DiagnosticsIssueKind.DoubleClick => Text("DiagnosticsObservationBouncePerDayFormat"),
-            DiagnosticsIssueKind.HoldRelease => Text("DiagnosticsObservationHoldPerDayFormat"),
-            DiagnosticsIssueKind.WheelSchedule => Text("DiagnosticsObservationWheelPerDayFormat"),
+            DiagnosticsIssueKind.FalseDoubleClick => Text("DiagnosticsObservationBouncePerDayFormat"),
+            DiagnosticsIssueKind.HoldDrop => Text("DiagnosticsObservationHoldPerDayFormat"),
+            DiagnosticsIssueKind.ReverseWheel => Text("DiagnosticsObservationWheelPerDayFormat"),
             _ => Text("DiagnosticsObservationIntervalsFormat")
         };
     }
@@ -590,9 +590,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     {
         return issueKind switch
         {
-            DiagnosticsIssueKind.DoubleClick => Text("DiagnosticsObservationBounceHeader"),
-            DiagnosticsIssueKind.HoldRelease => Text("DiagnosticsObservationHoldHeader"),
-            DiagnosticsIssueKind.WheelSchedule => Text("DiagnosticsObservationWheelHeader"),
+            DiagnosticsIssueKind.FalseDoubleClick => Text("DiagnosticsObservationBounceHeader"),
+            DiagnosticsIssueKind.HoldDrop => Text("DiagnosticsObservationHoldHeader"),
+            DiagnosticsIssueKind.ReverseWheel => Text("DiagnosticsObservationWheelHeader"),
             _ => Text("DiagnosticsObservationIntervalsFormat")
         };
     }
