@@ -24,9 +24,18 @@ public sealed class JsonSettingsStore : ISettingsStore
     /// </summary>
     public JsonSettingsStore()
     {
-        string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        string directory = Path.Combine(appData, "MouseZen");
+        string directory = GetDataDirectory();
         _settingsFilePath = Path.Combine(directory, "settings.json");
+    }
+
+    /// <summary>
+    /// The application-data folder that every file store of the program shares. It is resolved
+    /// on each call, so a store picks up the folder of the moment it is constructed.
+    /// </summary>
+    internal static string GetDataDirectory()
+    {
+        string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        return Path.Combine(appData, "MouseZen");
     }
 
     public AppState? Load()

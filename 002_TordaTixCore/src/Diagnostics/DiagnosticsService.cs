@@ -978,9 +978,11 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
 
         _persistScheduled = true;
         DiagnosticsPersistentState snapshot = CreatePersistentStateUnsafe();
+        _isDirty = false;
         // The save runs outside the lock on a snapshot that was copied under the lock. The flag
-        // prevents saves from overlapping. After a failed save the state stays dirty and the
-        // persist time is unchanged, so the next event tries again.
+        // prevents saves from overlapping. Events that arrive meanwhile mark the state dirty again.
+        // After a failed save the state is dirty and the persist time is unchanged, so the next
+        // event tries again.
         _ = Task.Run(() =>
         {
             bool isSaved = _store.Save(snapshot);
@@ -991,7 +993,10 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
                 if (isSaved)
                 {
                     _lastPersistedAtUtc = observedAtUtc;
-                    _isDirty = false;
+                }
+                else
+                {
+                    _isDirty = true;
                 }
             }
         });
