@@ -141,6 +141,13 @@ public sealed class NumericTextBox : TextBox
 
     private bool _isSynchronizingText;
 
+    public NumericTextBox()
+    {
+        AttachedToVisualTree += OnAttachedToVisualTree;
+        GotFocus += OnGotFocus;
+        PropertyChanged += OnControlPropertyChanged;
+    }
+
     /// <summary>
     /// Reuses the stock TextBox theme. Without this, a theme keyed to NumericTextBox would be
     /// looked up instead.

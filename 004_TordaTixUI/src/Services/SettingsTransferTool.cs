@@ -128,3 +128,13 @@ public sealed record SettingsTransferResult(
     public static SettingsTransferResult Failed(string errorMessage)
         => new(SettingsTransferStatus.Failed, ErrorMessage: errorMessage);
 }
+
+/// <summary>
+/// How a settings export or import ended.
+/// </summary>
+public enum SettingsTransferStatus
+{
+    Success,
+    Cancelled,
+    Failed
+}

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Threading;
-using TordaTix.Abstractions.Config;
 using TordaTix.Abstractions.Contracts;
 using TordaTix.Abstractions.Models;
 
@@ -18,6 +17,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         SelectedButtonKind = MouseButton.Middle;
     }
 
+    [RelayCommand]
     private void ToggleMainButtonVisibility(MouseButton button)
     {
         // Visibility is read through IsButtonVisible before and after the toggle. A message

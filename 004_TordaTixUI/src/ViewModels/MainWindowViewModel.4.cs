@@ -6,22 +6,10 @@ namespace TordaTix.UI.ViewModels;
 public partial class MainWindowViewModel : ViewModelBase, IDisposable
 {
     [ObservableProperty]
-    private bool _selectedDoubleClickFixEnabled;
-
-    [ObservableProperty]
     private double _selectedDoubleClickRangeStartMilliseconds;
 
     [ObservableProperty]
     private double _selectedDoubleClickRangeEndMilliseconds;
-
-    [ObservableProperty]
-    private string _selectedDoubleClickRangeInputText = string.Empty;
-
-    [ObservableProperty]
-    private double _selectedPressRestoreThresholdMilliseconds;
-
-    [ObservableProperty]
-    private string _selectedPressRestoreThresholdInputText = string.Empty;
 
     [ObservableProperty]
     private bool _selectedDragFixEnabled;
@@ -33,13 +21,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     private double _selectedDragActivationDelayMilliseconds;
 
     [ObservableProperty]
-    private string _selectedDragActivationDelayInputText = string.Empty;
-
-    [ObservableProperty]
     private double _selectedDragReleaseTimeoutMilliseconds;
-
-    [ObservableProperty]
-    private string _selectedDragReleaseTimeoutInputText = string.Empty;
 
     [ObservableProperty]
     private bool _selectedWheelExtraTickFilterEnabled;
@@ -51,12 +33,6 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     private double _selectedWheelExtraTickRangeStartMilliseconds;
 
     [ObservableProperty]
-    private double _selectedWheelExtraTickRangeEndMilliseconds;
-
-    [ObservableProperty]
-    private string _selectedWheelExtraTickRangeInputText = string.Empty;
-
-    [ObservableProperty]
     private bool _selectedWheelReverseFilterEnabled;
 
     [ObservableProperty]
@@ -64,12 +40,6 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
     [ObservableProperty]
     private double _selectedWheelReverseRangeStartMilliseconds;
-
-    [ObservableProperty]
-    private double _selectedWheelReverseRangeEndMilliseconds;
-
-    [ObservableProperty]
-    private string _selectedWheelReverseRangeInputText = string.Empty;
 
     [ObservableProperty]
     private int _totalClicksCount;

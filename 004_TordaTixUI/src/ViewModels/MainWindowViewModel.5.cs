@@ -15,40 +15,6 @@ public partial class MainWindowViewModel
     [ObservableProperty]
     private DiagnosticsChartRange _selectedDiagnosticsChartRange;
 
-    [ObservableProperty]
-    private string _diagnosticsDetailTitle = string.Empty;
-
-    [ObservableProperty]
-    private string _diagnosticsDetailIconPathData = string.Empty;
-
-    [ObservableProperty]
-    private string _diagnosticsSummaryPrimaryLabel = string.Empty;
-
-    [ObservableProperty]
-    private string _diagnosticsSummaryPrimaryValue = string.Empty;
-
-    [ObservableProperty]
-    private string _diagnosticsSummarySecondaryLabel = string.Empty;
-
-    [ObservableProperty]
-    private string _diagnosticsSummarySecondaryValue = string.Empty;
-
-    [ObservableProperty]
-    private string _diagnosticsSummaryTertiaryLabel = string.Empty;
-
-    [ObservableProperty]
-    private string _diagnosticsSummaryTertiaryValue = string.Empty;
-
-    [ObservableProperty]
-    private string _diagnosticsSummaryPercentLabel = string.Empty;
-
-    [ObservableProperty]
-    private string _diagnosticsSummaryPercentValue = string.Empty;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanActivateLicense))]
-    private string _licenseKeyInput = string.Empty;
-
     /// <summary>
     /// The busy flag decides the button label and whether the form or the activated summary is
     /// shown.
@@ -59,13 +25,6 @@ public partial class MainWindowViewModel
     [NotifyPropertyChangedFor(nameof(IsLicenseActivationFormVisible))]
     [NotifyPropertyChangedFor(nameof(IsLicenseActivatedSummaryVisible))]
     private bool _isLicenseActivationBusy;
-
-    [ObservableProperty]
-    private string _activeLicenseKeyPrefix = string.Empty;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasLicenseStatusMessage))]
-    private string _licenseStatusMessage = string.Empty;
 
     [ObservableProperty]
     private bool _isProVersionEnabled;

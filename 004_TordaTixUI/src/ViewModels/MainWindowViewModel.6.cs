@@ -8,6 +8,12 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     #region O. Calibration States
 
     /// <summary>
+    /// An automatic double-click run for one button: the range end it has reached. The samples
+    /// themselves are collected by the calibration session service, one button at a time.
+    /// </summary>
+    private sealed record DoubleClickCalibrationState(int CurrentThresholdMilliseconds);
+
+    /// <summary>
     /// Snapshot of an in-progress held-button calibration; records are immutable, so each step
     /// replaces the whole state with a new instance.
     /// </summary>
@@ -27,6 +33,28 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         int TicksCount,
         int CurrentThresholdMilliseconds,
         ClickLogEntry? PreviousEntry);
+
+    #endregion
+
+    #region P. Editor States
+
+    /// <summary>
+    /// Applied is what the settings service holds for the button; Draft is what the editor shows
+    /// and Apply will save.
+    /// </summary>
+    private sealed class ButtonEditorState
+    {
+        public ButtonFilterSettings Applied { get; set; } = new();
+
+        public ButtonFilterSettings Draft { get; set; } = new();
+    }
+
+    private sealed record WheelEditorState
+    {
+        public WheelFilterSettings Applied { get; init; } = new();
+
+        public WheelFilterSettings Draft { get; init; } = new();
+    }
 
     #endregion
 

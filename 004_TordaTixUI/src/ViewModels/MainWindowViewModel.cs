@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TordaTix.Abstractions.Contracts;
 using TordaTix.Abstractions.Models;
-using TordaTix.Core.Services;
 using TordaTix.UI.Localization;
 using TordaTix.UI.Models;
 
@@ -185,6 +184,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         _profilesService = profilesService;
         _clickLogService = clickLogService;
         _clickAnalyticsService = clickAnalyticsService;
+        _calibrationSessionService = calibrationSessionService;
         _diagnosticsService = diagnosticsService;
         _licenseActivationClient = licenseActivationClient;
         _licenseStateService = licenseStateService;

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using TordaTix.UI.Controls;
@@ -183,6 +184,56 @@ namespace TordaTix.UI.Views
             limitRow.Children.Add(unit);
 
             return limitRow;
+        }
+
+        /// <summary>
+        /// Columns sit side by side, in the ascending order the view model gives them.
+        /// </summary>
+        private static Panel BuildDiagnosticsIntervalColumnsPanel()
+        {
+            return new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14 };
+        }
+
+        /// <summary>
+        /// One column: its interval values stacked top to bottom.
+        /// </summary>
+        private static Control BuildDiagnosticsIntervalColumnItem()
+        {
+            var values = new ItemsControl
+            {
+                ItemTemplate = new FuncDataTemplate<DiagnosticsIntervalValueItemViewModel>((_, _) =>
+                {
+                    var text = new TextBlock { Opacity = 0.72 };
+                    text.Bind(TextBlock.TextProperty, new Binding("Text"));
+                    return text;
+                })
+            };
+            values.Bind(ItemsControl.ItemsSourceProperty, new Binding("Values"));
+            return values;
+        }
+
+        /// <summary>
+        /// The box commits its text only when it loses focus, so Enter moves the focus away and the
+        /// lost-focus handler passes the limit on.
+        /// </summary>
+        private void OnDiagnosticsLimitInputKeyDown(object? sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter)
+            {
+                return;
+            }
+
+            FocusManager?.ClearFocus();
+            e.Handled = true;
+        }
+
+        private void OnDiagnosticsLimitInputLostFocus(object? sender, RoutedEventArgs e)
+        {
+            if (sender is NumericTextBox { DataContext: DiagnosticsIssueItemViewModel item } input &&
+                DataContext is MainWindowViewModel viewModel)
+            {
+                viewModel.SetDiagnosticsIssueCollectionLimit(item.Key, (int)Math.Round(input.Value));
+            }
         }
 
         private Control CreateDiagnosticsActionsPanel()

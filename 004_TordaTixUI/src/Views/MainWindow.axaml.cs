@@ -5,19 +5,31 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using TordaTix.UI.ViewModels;
 
 namespace TordaTix.UI.Views;
 
 public partial class MainWindow : Window
 {
     /// <summary>
+    /// XAML cannot name an instance method as a template, so the issue list gets its card builder
+    /// here, once the named controls exist.
+    /// </summary>
+    public MainWindow()
+    {
+        InitializeComponent();
+        DiagnosticsIssues.ItemTemplate = new FuncDataTemplate<DiagnosticsIssueItemViewModel>(
+            (_, _) => BuildDiagnosticsGroupCard());
+    }
+
+    /// <summary>
     /// The 44-wide canvas holds the 40-wide labels with 4 to spare; its 144 height matches the grid
     /// and point canvases, so a given Y lines up across all three.
     /// </summary>
-    internal static readonly ITemplate<Panel?> ValueAxisPanelTemplate =
+    public static readonly ITemplate<Panel?> ValueAxisPanelTemplate =
         new FuncTemplate<Panel?>(() => new Canvas { Width = 44, Height = 144 });
 
-    internal static readonly IDataTemplate ValueAxisLabelTemplate =
+    public static readonly IDataTemplate ValueAxisLabelTemplate =
         new FuncDataTemplate<object?>((_, _) =>
         {
             var label = new TextBlock
@@ -27,20 +39,20 @@ public partial class MainWindow : Window
                 Opacity = 0.72,
                 TextAlignment = TextAlignment.Right
             };
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Text"));
 
             var transform = new TranslateTransform { X = 0 };
-            // The binding's third argument is the label, so Y resolves against the label's
+            // The binding's source is the label, so LabelTop resolves against the label's
             // DataContext; a transform has no DataContext of its own.
-            transform.Bind(TranslateTransform.YProperty, new Binding("Y"), label);
+            transform.Bind(TranslateTransform.YProperty, new Binding("DataContext.LabelTop") { Source = label });
             label.RenderTransform = transform;
             return label;
         });
 
-    internal static readonly ITemplate<Panel?> GridLinesPanelTemplate =
+    public static readonly ITemplate<Panel?> GridLinesPanelTemplate =
         new FuncTemplate<Panel?>(() => new Canvas { Width = 520, Height = 144 });
 
-    internal static readonly IDataTemplate GridLineTemplate =
+    public static readonly IDataTemplate GridLineTemplate =
         new FuncDataTemplate<object?>((_, _) =>
         {
             var line = new Border
@@ -55,18 +67,18 @@ public partial class MainWindow : Window
 
             // X of 14 with a width of 492 leaves 14 units free at each end of the 520-wide canvas.
             var transform = new TranslateTransform { X = 14 };
-            transform.Bind(TranslateTransform.YProperty, new Binding("Y"), line);
+            transform.Bind(TranslateTransform.YProperty, new Binding("DataContext.Y") { Source = line });
             line.RenderTransform = transform;
             return line;
         });
 
-    internal static readonly ITemplate<Panel?> PointsPanelTemplate =
+    public static readonly ITemplate<Panel?> PointsPanelTemplate =
         new FuncTemplate<Panel?>(() => new Canvas { Width = 520, Height = 144 });
 
-    internal static readonly IDataTemplate PointTemplate =
+    public static readonly IDataTemplate PointTemplate =
         new FuncDataTemplate<object?>((_, _) =>
         {
-            // Each marker is a 24x24 box offset by the bound X and Y, so X and Y place its
+            // Each marker is a 24x24 box offset by the bound Left and Top, so they place its
             // top-left corner; the 15x15 dot is centred inside it, 12 units in on each axis.
             var marker = new Border
             {
@@ -75,11 +87,11 @@ public partial class MainWindow : Window
                 Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
                 CornerRadius = new CornerRadius(12)
             };
-            marker.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+            marker.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
 
             var transform = new TranslateTransform();
-            transform.Bind(TranslateTransform.XProperty, new Binding("X"), marker);
-            transform.Bind(TranslateTransform.YProperty, new Binding("Y"), marker);
+            transform.Bind(TranslateTransform.XProperty, new Binding("DataContext.Left") { Source = marker });
+            transform.Bind(TranslateTransform.YProperty, new Binding("DataContext.Top") { Source = marker });
             marker.RenderTransform = transform;
 
             var dot = new Border
@@ -97,10 +109,10 @@ public partial class MainWindow : Window
             return marker;
         });
 
-    internal static readonly ITemplate<Panel?> CategoryAxisPanelTemplate =
+    public static readonly ITemplate<Panel?> CategoryAxisPanelTemplate =
         new FuncTemplate<Panel?>(() => new Canvas { Width = 520, Height = 28 });
 
-    internal static readonly IDataTemplate CategoryLabelTemplate =
+    public static readonly IDataTemplate CategoryLabelTemplate =
         new FuncDataTemplate<object?>((_, _) =>
         {
             var label = new TextBlock
@@ -110,12 +122,12 @@ public partial class MainWindow : Window
                 Opacity = 0.72,
                 TextAlignment = TextAlignment.Center
             };
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
-            label.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+            label.Bind(TextBlock.TextProperty, new Binding("Text"));
+            label.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
 
             // The shift of 4 pushes labels down off the top edge of the 28-high axis strip.
             var transform = new TranslateTransform { Y = 4 };
-            transform.Bind(TranslateTransform.XProperty, new Binding("X"), label);
+            transform.Bind(TranslateTransform.XProperty, new Binding("DataContext.Left") { Source = label });
             label.RenderTransform = transform;
             return label;
         });
