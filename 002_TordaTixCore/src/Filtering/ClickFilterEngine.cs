@@ -53,8 +53,8 @@ public sealed class ClickFilterEngine : IMouseFilterService
 
     public FilterDecision? ProcessDeferredPress(MouseButton button, long timestampMilliseconds)
     {
-        // Middle and None are never deferred, so there is nothing to restore or release for them.
-        if (button is MouseButton.None or MouseButton.Middle)
+        // None is never deferred, so there is nothing to restore or release for it.
+        if (button is MouseButton.None)
         {
             return null;
         }
@@ -99,7 +99,7 @@ public sealed class ClickFilterEngine : IMouseFilterService
     public FilterDecision? ProcessDeferredRelease(MouseButton button, long timestampMilliseconds)
     {
         // Deferred releases exist only under drag fix. With it off, nothing is produced.
-        if (button is MouseButton.None or MouseButton.Middle)
+        if (button is MouseButton.None)
         {
             return null;
         }
