@@ -9,10 +9,13 @@ public sealed class UiTextCatalogTests
 {
     /// <summary>
     /// A literal passed to Text(...), or a key the view model hands to Text through a variable
-    /// (the settings feedback keys and the diagnostics tile analysis keys).
+    /// (settings feedback and transfer results, tile analysis, any spelled-out severity or log reason).
+    /// Keys built as "DiagnosticsSeverity" + severity or "LogReason" + kind are covered only by the
+    /// comparison of every table with the Russian key set.
     /// </summary>
     private static readonly Regex KeyUse = new(
-        "\\bText\\(\"(\\w+)\"\\)|\"(SettingsFeedback\\w+|DiagnosticsTileAnalysis\\w+)\"");
+        "\\bText\\(\"(\\w+)\"\\)|\"((?:SettingsFeedback|DiagnosticsTileAnalysis|DiagnosticsSeverity|LogReason)\\w+"
+        + "|Settings(?:Exported|Imported|TransferFailed))\"");
 
     private static readonly Regex Placeholder = new("\\{(\\d+)[^}]*\\}");
 
