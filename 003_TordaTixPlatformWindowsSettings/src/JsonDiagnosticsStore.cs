@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.Json;
 using TordaTix.Abstractions.Contracts;
 using TordaTix.Abstractions.Models;
@@ -15,28 +14,16 @@ public sealed class JsonDiagnosticsStore : IDiagnosticsStore
         WriteIndented = true
     };
 
-    private readonly string _filePath;
+    private readonly string _filePath = DataFile.GetPath("diagnostics.json");
     private readonly object _sync = new();
-
-    /// <summary>
-    /// Only the path is fixed here. The folder is created on the first Save.
-    /// </summary>
-    public JsonDiagnosticsStore()
-    {
-        _filePath = Path.Combine(JsonSettingsStore.GetDataDirectory(), "diagnostics.json");
-    }
 
     public DiagnosticsPersistentState Load()
     {
         try
         {
-            if (!File.Exists(_filePath))
-            {
-                return new DiagnosticsPersistentState();
-            }
-
-            string json = File.ReadAllText(_filePath);
-            return JsonSerializer.Deserialize<DiagnosticsPersistentState>(json, SerializerOptions) ?? new DiagnosticsPersistentState();
+            string? json = DataFile.ReadText(_filePath);
+            return (json is null ? null : JsonSerializer.Deserialize<DiagnosticsPersistentState>(json, SerializerOptions)) ??
+                   new DiagnosticsPersistentState();
         }
         catch
         {
@@ -53,22 +40,7 @@ public sealed class JsonDiagnosticsStore : IDiagnosticsStore
     {
         lock (_sync)
         {
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-
-                string json = JsonSerializer.Serialize(state, SerializerOptions);
-                string tempPath = _filePath + ".tmp";
-                File.WriteAllText(tempPath, json);
-                // As with settings.json, an interrupted write leaves the previous file intact.
-                File.Move(tempPath, _filePath, true);
-
-                return true;
-            }
-            catch
-            {
-                return false;
-            }
+            return DataFile.WriteText(_filePath, JsonSerializer.Serialize(state, SerializerOptions));
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.Json;
 using TordaTix.Abstractions.Contracts;
 using TordaTix.Abstractions.Models;
@@ -15,71 +14,24 @@ public sealed class JsonLicenseRuntimeStateStore : ILicenseRuntimeStateStore
         WriteIndented = true
     };
 
-    private readonly string _filePath;
-
-    /// <summary>
-    /// Only the path is fixed here. The folder is created on the first Save.
-    /// </summary>
-    public JsonLicenseRuntimeStateStore()
-    {
-        _filePath = Path.Combine(JsonSettingsStore.GetDataDirectory(), "license-runtime.json");
-    }
+    private readonly string _filePath = DataFile.GetPath("license-runtime.json");
 
     public LicenseRuntimeState? Load()
     {
         try
         {
-            if (!File.Exists(_filePath))
-            {
-                return null;
-            }
-
-            string json = File.ReadAllText(_filePath);
-            return JsonSerializer.Deserialize<LicenseRuntimeState>(json, SerializerOptions);
+            string? json = DataFile.ReadText(_filePath);
+            return json is null ? null : JsonSerializer.Deserialize<LicenseRuntimeState>(json, SerializerOptions);
         }
         catch
         {
-            // An unreadable file looks the same to callers as no stored state.
+            // An unparsable file looks the same to callers as no stored state.
             return null;
         }
     }
 
-    public bool Save(LicenseRuntimeState state)
-    {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
+    public bool Save(LicenseRuntimeState state) =>
+        DataFile.WriteText(_filePath, JsonSerializer.Serialize(state, SerializerOptions));
 
-            string json = JsonSerializer.Serialize(state, SerializerOptions);
-            string tempPath = _filePath + ".tmp";
-            File.WriteAllText(tempPath, json);
-            File.Move(tempPath, _filePath, true);
-
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    /// <summary>
-    /// Deleting when nothing is stored succeeds.
-    /// </summary>
-    public bool Delete()
-    {
-        try
-        {
-            if (File.Exists(_filePath))
-            {
-                File.Delete(_filePath);
-            }
-
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
+    public bool Delete() => DataFile.Delete(_filePath);
 }

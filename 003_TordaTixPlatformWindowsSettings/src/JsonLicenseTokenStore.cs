@@ -1,4 +1,3 @@
-using System.IO;
 using TordaTix.Abstractions.Contracts;
 
 namespace TordaTix.Platform.Windows.Settings;
@@ -8,70 +7,16 @@ namespace TordaTix.Platform.Windows.Settings;
 /// </summary>
 public sealed class JsonLicenseTokenStore : ILicenseTokenStore
 {
-    private readonly string _filePath;
-
-    /// <summary>
-    /// Only the path is fixed here. The folder is created on the first Save.
-    /// </summary>
-    public JsonLicenseTokenStore()
-    {
-        _filePath = Path.Combine(JsonSettingsStore.GetDataDirectory(), "license.token");
-    }
+    private readonly string _filePath = DataFile.GetPath("license.token");
 
     public string? Load()
     {
-        try
-        {
-            if (!File.Exists(_filePath))
-            {
-                return null;
-            }
-
-            string token = File.ReadAllText(_filePath).Trim();
-            return token.Length == 0 ? null : token;
-        }
-        catch
-        {
-            // An unreadable file looks the same to callers as no stored token.
-            return null;
-        }
+        // An unreadable file looks the same to callers as no stored token.
+        string? token = DataFile.ReadText(_filePath)?.Trim();
+        return string.IsNullOrEmpty(token) ? null : token;
     }
 
-    public bool Save(string serializedToken)
-    {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
+    public bool Save(string serializedToken) => DataFile.WriteText(_filePath, serializedToken);
 
-            string tempPath = _filePath + ".tmp";
-            File.WriteAllText(tempPath, serializedToken);
-            File.Move(tempPath, _filePath, true);
-
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    /// <summary>
-    /// Deleting when nothing is stored succeeds.
-    /// </summary>
-    public bool Delete()
-    {
-        try
-        {
-            if (File.Exists(_filePath))
-            {
-                File.Delete(_filePath);
-            }
-
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
+    public bool Delete() => DataFile.Delete(_filePath);
 }
