@@ -153,7 +153,7 @@ public partial class MainWindowViewModel
     private double CalculateModeButtonWidth()
     {
         var longestLabelLength = new[] { AutoModeButtonLabel, ManualModeButtonLabel, DisableButtonLabel }.Max(label => label.Length);
-        return Math.Max(72d, Math.Ceiling(longestLabelLength * 7.5d) + 24d);
+        return Math.Max(72d, Math.Ceiling(longestLabelLength * 9d) + 24d);
     }
 
     private void LoadPreferencesSnapshot(AppPreferences preferences)
