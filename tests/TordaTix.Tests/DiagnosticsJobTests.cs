@@ -117,17 +117,55 @@ public sealed class DiagnosticsJobTests
         Assert.Equal(30, store.Saved!.Targets.Single(t => t.Target == DiagnosticsTarget.Left).IssueCollectionLimits[HoldDrop]);
     }
 
+    [Fact]
+    public void ClearDuringABackgroundSave_IsNotOverwrittenByTheOlderSnapshot()
+    {
+        var gate = new ManualResetEventSlim();
+        var store = new FakeDiagnosticsStore { FirstSaveGate = gate };
+        var diagnostics = new DiagnosticsService(new SettingsService(new SettingsValidator()), new InputTimingOptions(), store);
+        diagnostics.RegisterEvent(
+            FilterDecision.Allow(new MouseInputEvent(1000, MouseAction.Down, MouseButton.Left, 0, 0), FilterDecisionKind.Allowed),
+            DateTimeOffset.UtcNow);
+        Assert.True(store.SaveStarted.Wait(TimeSpan.FromSeconds(10)));
+
+        // The clear saves on its own thread while the background save of the older state waits.
+        var clear = new Thread(() => diagnostics.ClearTarget(DiagnosticsTarget.Left));
+        clear.Start();
+        clear.Join(200);
+        gate.Set();
+        clear.Join();
+        Assert.True(SpinWait.SpinUntil(() => store.SaveCount == 2, TimeSpan.FromSeconds(10)));
+
+        Assert.Empty(store.Saved!.Targets.Single(t => t.Target == DiagnosticsTarget.Left).DailyAggregates);
+    }
+
     private sealed class FakeDiagnosticsStore : IDiagnosticsStore
     {
+        private int _calls;
+
         public DiagnosticsPersistentState State { get; } = new();
 
         public DiagnosticsPersistentState? Saved { get; private set; }
+
+        public ManualResetEventSlim? FirstSaveGate { get; init; }
+
+        public ManualResetEventSlim SaveStarted { get; } = new();
+
+        public int SaveCount { get; private set; }
 
         public DiagnosticsPersistentState Load() => State;
 
         public bool Save(DiagnosticsPersistentState state)
         {
+            // With a gate, the first save (the background one) holds until the test opens it.
+            SaveStarted.Set();
+            if (Interlocked.Increment(ref _calls) == 1)
+            {
+                FirstSaveGate?.Wait();
+            }
+
             Saved = state;
+            SaveCount++;
             return true;
         }
     }

@@ -171,6 +171,24 @@ public sealed class FilterJobTests
     }
 
     [Fact]
+    public void HeldReleaseSettledByAPressBeforeItsTimer_IsStillEmittedByTheTimer()
+    {
+        using var rig = new FilterRig(s => s with { LeftButton = s.LeftButton with { DragActivationDelayMilliseconds = 50 } });
+        rig.Down(1000);
+        Assert.Equal(EnteredDragProtection, rig.Move(1100, 10, 0).Kind);
+        Assert.True(rig.Up(1120).ShouldBlock);
+        // The timer due at 1170 runs late: a bounce press and its release come first and are dropped.
+        Assert.Equal(SuppressedAsFalseDoubleClick, rig.Down(1175).Kind);
+        Assert.Equal(SuppressedFalseDoubleClickUp, rig.Up(1200).Kind);
+
+        var emitted = rig.Engine.ProcessDeferredRelease(MouseButton.Left, 1210);
+        Assert.NotNull(emitted);
+        Assert.Equal(ReleasedDragProtection, emitted.Kind);
+        Assert.Equal(new MouseInputEvent(1170, MouseAction.Up, MouseButton.Left, 0, 0), emitted.Event);
+        Assert.Null(rig.Engine.ProcessDeferredRelease(MouseButton.Left, 1220));
+    }
+
+    [Fact]
     public void Wheel_DropsExtraAndReverseTicksInsideTheirWindows_AndLogsThem()
     {
         using var rig = new FilterRig();

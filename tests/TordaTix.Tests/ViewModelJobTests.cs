@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Platform;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using TordaTix.Abstractions.Models;
 using TordaTix.Core.Analytics;
@@ -17,6 +18,7 @@ using TordaTix.Core.Logging;
 using TordaTix.Core.Settings;
 using TordaTix.Platform.Windows.Settings;
 using TordaTix.Stubs;
+using TordaTix.UI.Controls;
 using TordaTix.UI.Localization;
 using TordaTix.UI.ViewModels;
 using Xunit;
@@ -70,6 +72,14 @@ public sealed class ViewModelJobTests : IDisposable
         joined.Send(1050, MouseAction.Up, MouseButton.Left);
         // 70 ms after the release: a real double click under the default 0-50, held back now.
         Assert.Equal(FilterDecisionKind.SuppressedAsFalseDoubleClick, joined.Send(1120, MouseAction.Down, MouseButton.Left).Kind);
+    }
+
+    [AvaloniaFact]
+    public void SlidersDrawWhileTheirMinimumIsAboveTheirMaximum()
+    {
+        using var context = new DrawingGroup().Open();
+        new ValueSlider { Minimum = 500, Maximum = 50, Value = 150 }.Render(context);
+        new RangeSlider { Minimum = 100, Maximum = 0, StartValue = 0, EndValue = 50 }.Render(context);
     }
 
     [AvaloniaFact]

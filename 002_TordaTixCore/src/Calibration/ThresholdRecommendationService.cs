@@ -23,7 +23,10 @@ public sealed class ThresholdRecommendationService
         {
             return new ThresholdRecommendation(
                 Button: button,
-                RecommendedThresholdMilliseconds: currentThreshold,
+                RecommendedThresholdMilliseconds: Clamp(
+                    currentThreshold,
+                    calibrationSettings.MinimumRecommendedThresholdMilliseconds,
+                    calibrationSettings.MaximumRecommendedThresholdMilliseconds),
                 CurrentThresholdMilliseconds: currentThreshold,
                 CapturedSampleCount: 0,
                 SuspectedBounceSampleCount: 0);

@@ -29,6 +29,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
     private readonly int _issueUpperBoundMilliseconds;
     private readonly IDiagnosticsStore? _store;
     private readonly object _sync = new();
+    private readonly object _saveSync = new();
     private readonly Dictionary<DiagnosticsTarget, SortedDictionary<DateOnly, DiagnosticsDailyAggregate>> _aggregates = new();
     private readonly Dictionary<DiagnosticsTarget, Dictionary<DiagnosticsIssueKind, int>> _issueCollectionLimits = new();
 
@@ -46,6 +47,8 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
     private DateTimeOffset _lastPersistedAtUtc;
     private bool _isDirty;
     private bool _persistScheduled;
+    private long _snapshotVersion;
+    private long _savedVersion;
 
     /// <summary>
     /// Создает сервис диагностики.
@@ -978,14 +981,24 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
 
         _persistScheduled = true;
         DiagnosticsPersistentState snapshot = CreatePersistentStateUnsafe();
+        long version = ++_snapshotVersion;
         _isDirty = false;
         // The save runs outside the lock on a snapshot that was copied under the lock. The flag
-        // prevents saves from overlapping. Events that arrive meanwhile mark the state dirty again.
-        // After a failed save the state is dirty and the persist time is unchanged, so the next
-        // event tries again.
+        // prevents background saves from overlapping, and the save lock with the version keeps an
+        // older snapshot from overwriting a newer one saved by an explicit action or Dispose.
+        // Events that arrive meanwhile mark the state dirty again. After a failed save the state
+        // is dirty and the persist time is unchanged, so the next event tries again.
         _ = Task.Run(() =>
         {
-            bool isSaved = _store.Save(snapshot);
+            bool isSaved;
+            lock (_saveSync)
+            {
+                isSaved = version < _savedVersion || _store.Save(snapshot);
+                if (isSaved)
+                {
+                    _savedVersion = Math.Max(_savedVersion, version);
+                }
+            }
 
             lock (_sync)
             {
@@ -1010,11 +1023,17 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
         }
 
         // Explicit actions and Dispose save synchronously while the lock is held, so the stored
-        // state matches what the caller just changed.
-        if (_store.Save(CreatePersistentStateUnsafe()))
+        // state matches what the caller just changed. A background save still writing finishes
+        // first.
+        long version = ++_snapshotVersion;
+        lock (_saveSync)
         {
-            _lastPersistedAtUtc = DateTimeOffset.UtcNow;
-            _isDirty = false;
+            if (_store.Save(CreatePersistentStateUnsafe()))
+            {
+                _savedVersion = version;
+                _lastPersistedAtUtc = DateTimeOffset.UtcNow;
+                _isDirty = false;
+            }
         }
     }
 

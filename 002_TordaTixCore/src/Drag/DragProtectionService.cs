@@ -185,6 +185,13 @@ public sealed class DragProtectionService
         ButtonRuntimeState state,
         ButtonFilterSettings settings)
     {
+        // A release that a later press settled before the deferred timer fired is emitted now.
+        if (state.ExpiredPendingRelease is { } expiredPendingRelease)
+        {
+            state.ExpiredPendingRelease = null;
+            return expiredPendingRelease;
+        }
+
         // Returns null when nothing is pending, for example because a re-press already cancelled
         // the release before the deferred timer fired.
         if (!state.HasPendingSyntheticRelease || state.PendingReleaseTimestampMilliseconds is null)
@@ -209,7 +216,8 @@ public sealed class DragProtectionService
             return;
         }
 
-        FinalizePendingRelease(
+        // The settled release is kept for the deferred call, which emits it.
+        state.ExpiredPendingRelease = FinalizePendingRelease(
             state.Button,
             state,
             state.PendingReleaseTimestampMilliseconds.Value + settings.DragReleaseTimeoutMilliseconds);
@@ -244,6 +252,9 @@ public sealed class DragProtectionService
         state.HasPendingSyntheticRelease = false;
         state.HasPendingSyntheticPress = false;
         state.PendingReleaseTimestampMilliseconds = null;
+        // A press that reached the system holds the button down again, so a release settled
+        // before it is no longer emitted.
+        state.ExpiredPendingRelease = null;
         state.PendingSyntheticPressTimestampMilliseconds = null;
         state.PendingSyntheticPressIntervalSinceLastUpMilliseconds = null;
         state.PendingSyntheticPressX = 0;

@@ -16,6 +16,7 @@ internal sealed class ButtonRuntimeState
     public bool HasPendingSyntheticRelease { get; set; }
     public bool HasPendingSyntheticPress { get; set; }
     public long? PendingReleaseTimestampMilliseconds { get; set; }
+    public FilterDecision? ExpiredPendingRelease { get; set; }
     public long? PendingSyntheticPressTimestampMilliseconds { get; set; }
     public long? PendingSyntheticPressIntervalSinceLastUpMilliseconds { get; set; }
     public int PendingSyntheticPressX { get; set; }

@@ -98,9 +98,10 @@ public static class NumericInputNormalizer
         var count = 0;
         foreach (var ch in raw)
         {
+            // Digits of other scripts, such as full-width ones, are kept as their ASCII digit.
             if (char.IsDigit(ch))
             {
-                buffer[count++] = ch;
+                buffer[count++] = (char)('0' + (int)char.GetNumericValue(ch));
             }
         }
 

@@ -311,12 +311,13 @@ public sealed class RangeSlider : Control
         return Minimum + (Maximum - Minimum) * ratio;
     }
 
-    private double NormalizedStartValue => Math.Clamp(StartValue, Minimum, Maximum);
+    private double NormalizedStartValue => Math.Clamp(StartValue, Minimum, Math.Max(Minimum, Maximum));
     /// <summary>
     /// End is clamped to at least the start, so a bound pair in the wrong order draws End at Start.
-    /// The properties themselves stay unchanged.
+    /// The properties themselves stay unchanged. A Maximum below Minimum is taken as Minimum, so
+    /// neither clamp throws.
     /// </summary>
-    private double NormalizedEndValue => Math.Clamp(EndValue, NormalizedStartValue, Maximum);
+    private double NormalizedEndValue => Math.Clamp(EndValue, NormalizedStartValue, Math.Max(NormalizedStartValue, Maximum));
 
     private enum DragHandle
     {

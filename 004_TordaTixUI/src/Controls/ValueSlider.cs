@@ -240,7 +240,7 @@ public sealed class ValueSlider : Control
 
     /// <summary>
     /// Clamped for drawing only. An out-of-range bound Value is shown at the nearest end but not
-    /// rewritten.
+    /// rewritten. A Maximum below Minimum is taken as Minimum, so the clamp does not throw.
     /// </summary>
-    private double NormalizedValue => Math.Clamp(Value, Minimum, Maximum);
+    private double NormalizedValue => Math.Clamp(Value, Minimum, Math.Max(Minimum, Maximum));
 }

@@ -160,7 +160,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         // The card starts in the no-data state and is switched to data only at the end.
         var card = new DiagnosticsChartCardItemViewModel(title, DiagnosticsNoDataText);
         var dailyPoints = issue?.DailyPoints;
-        if (dailyPoints is null)
+        if (dailyPoints is null || dailyPoints.Count == 0)
         {
             return card;
         }
