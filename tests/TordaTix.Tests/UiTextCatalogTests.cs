@@ -28,7 +28,7 @@ public sealed class UiTextCatalogTests
             .ToDictionary(field => field.Name, field => (IReadOnlyDictionary<string, string>)field.GetValue(null)!);
         var russian = tables["Russian"];
 
-        var sourceFolder = Path.Combine(FindRepositoryRoot(), "004_TordaTixUI", "src");
+        var sourceFolder = Path.Combine(FindRepositoryRoot(), "TordaTix.UI");
         var usedKeys = Directory.EnumerateFiles(sourceFolder, "*.cs", SearchOption.AllDirectories)
             .SelectMany(file => KeyUse.Matches(File.ReadAllText(file)))
             .Select(match => match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value)
