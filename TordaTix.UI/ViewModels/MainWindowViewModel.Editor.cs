@@ -456,7 +456,7 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// The wheel's counterpart of the double-click range handlers in the .5 part.
+    /// The wheel's counterpart of the double-click range handlers in MainWindowViewModel.ChangeHandlers.cs.
     /// </summary>
     private void HandleWheelRangeValueChanged()
     {

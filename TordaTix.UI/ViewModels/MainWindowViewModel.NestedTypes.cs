@@ -5,7 +5,7 @@ namespace TordaTix.UI.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase, IDisposable
 {
-    #region O. Calibration States
+    #region Calibration States
 
     /// <summary>
     /// An automatic double-click run for one button: the range end it has reached. The samples
@@ -36,7 +36,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
     #endregion
 
-    #region P. Editor States
+    #region Editor States
 
     /// <summary>
     /// Applied is what the settings service holds for the button; Draft is what the editor shows
@@ -58,7 +58,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
     #endregion
 
-    #region Q. Projected Button Log Entries
+    #region Projected Button Log Entries
 
     private sealed class ProjectedButtonLogEntry
     {
@@ -89,7 +89,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
     #endregion
 
-    #region AB. Numeric Input Normalization
+    #region Numeric Input Normalization
 
     /// <summary>
     /// The default value means no update: HasValueUpdate is false and Start and End are zero.
