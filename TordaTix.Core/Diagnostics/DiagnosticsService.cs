@@ -260,19 +260,19 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
 
         DiagnosticsDailyAggregate aggregate = GetOrCreateAggregate(target, localDay);
 
-        // A down blocked by the double-click filter is counted as a hold drop only while drag fix
+        // A down swallowed by drag protection is counted as a hold drop only while drag fix
         // is on and the gap since the last up is within the hold-time limit. The down branch below
         // skips blocked downs, so the same gap is never counted twice.
         if (decision.Kind == FilterDecisionKind.SuppressedDuringDragProtection &&
-            decision.IntervalSinceLastUpMilliseconds is long doubleClickInterval &&
-            doubleClickInterval >= 0L &&
-            doubleClickInterval <= GetIssueCollectionLimit(target, DiagnosticsIssueKind.HoldDrop) &&
+            decision.IntervalSinceLastUpMilliseconds is long suppressedHoldDropInterval &&
+            suppressedHoldDropInterval >= 0L &&
+            suppressedHoldDropInterval <= GetIssueCollectionLimit(target, DiagnosticsIssueKind.HoldDrop) &&
             buttonSettings.IsDragFixEnabled)
         {
             aggregate = aggregate with
             {
                 HoldDropCount = aggregate.HoldDropCount + 1,
-                HoldDropIntervals = IncrementIntervalHistogram(aggregate.HoldDropIntervals, (int)doubleClickInterval)
+                HoldDropIntervals = IncrementIntervalHistogram(aggregate.HoldDropIntervals, (int)suppressedHoldDropInterval)
             };
         }
 
@@ -340,9 +340,9 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
                     // remembered down to this up. For example, with an inter-click gap of 25 ms, a
                     // press of 40 ms and a threshold of 80, the bounce is counted and 25 (the gap,
                     // not the press length) goes into the histogram.
-                    long falseDoubleInterval = decision.Event.TimestampMilliseconds - pendingDownTimestamp;
-                    if (falseDoubleInterval >= 0L &&
-                        falseDoubleInterval <= GetFalseDoubleDiagnosticDurationLimit(buttonSettings))
+                    long falseDoublePressDuration = decision.Event.TimestampMilliseconds - pendingDownTimestamp;
+                    if (falseDoublePressDuration >= 0L &&
+                        falseDoublePressDuration <= GetFalseDoubleDiagnosticDurationLimit(buttonSettings))
                     {
                         aggregate = aggregate with
                         {
@@ -619,7 +619,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
 
         DiagnosticsIssueSnapshot? falseDoubleClickIssue = issues.FirstOrDefault(
             issue => issue.IssueKind == DiagnosticsIssueKind.FalseDoubleClick);
-        DiagnosticsIssueSnapshot? excessHoldTimeIssue = issues.FirstOrDefault(
+        DiagnosticsIssueSnapshot? holdDropIssue = issues.FirstOrDefault(
             issue => issue.IssueKind == DiagnosticsIssueKind.HoldDrop);
 
         bool isDragFixEnabled = _settingsService.GetCurrent().GetButtonSettings(GetMouseButton(target)).IsDragFixEnabled;
@@ -627,7 +627,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
         // primary-issue choice.
         int totalSampleCount =
             (falseDoubleClickIssue?.SampleCount ?? 0) +
-            (isDragFixEnabled ? excessHoldTimeIssue?.SampleCount ?? 0 : 0);
+            (isDragFixEnabled ? holdDropIssue?.SampleCount ?? 0 : 0);
 
         if (totalSampleCount <= 0)
         {
@@ -636,11 +636,11 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
 
         int totalErrorCount =
             (falseDoubleClickIssue?.ErrorCount ?? 0) +
-            (isDragFixEnabled ? excessHoldTimeIssue?.ErrorCount ?? 0 : 0);
+            (isDragFixEnabled ? holdDropIssue?.ErrorCount ?? 0 : 0);
         double combinedErrorPercent = CalculateErrorPercent(totalErrorCount, totalSampleCount);
         IReadOnlyList<DiagnosticsDailyPoint> combinedDailyPoints = BuildCombinedButtonDailyPoints(
             falseDoubleClickIssue,
-            isDragFixEnabled ? excessHoldTimeIssue : null);
+            isDragFixEnabled ? holdDropIssue : null);
 
         return (
             true,
@@ -707,12 +707,12 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
             // Removing them gives a timeout that does not swallow real double clicks.
             Dictionary<int, int> safeHoldIntervals = BuildSafeHoldIntervals(holdIntervals, potentialFalsePositiveIntervals);
             int collectionLimitMilliseconds = GetIssueCollectionLimit(target, DiagnosticsIssueKind.HoldDrop);
-            int? recommendedValue = BuildIssueRecommendation(
+            int? aggressiveRecommendedValue = BuildIssueRecommendation(
                 DiagnosticsIssueKind.HoldDrop,
                 holdIntervals,
                 collectionLimitMilliseconds)
                 .RecommendedValueMilliseconds;
-            int? recommendedStart = BuildIssueRecommendation(
+            int? safeRecommendedValue = BuildIssueRecommendation(
                 DiagnosticsIssueKind.HoldDrop,
                 safeHoldIntervals,
                 collectionLimitMilliseconds)
@@ -722,8 +722,8 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
             // built from all gaps becomes the aggressive recommendation.
             snapshots[DiagnosticsIssueKind.HoldDrop] = holdIssue with
             {
-                RecommendedValueMilliseconds = recommendedStart,
-                AggressiveRecommendedValueMilliseconds = recommendedValue,
+                RecommendedValueMilliseconds = safeRecommendedValue,
+                AggressiveRecommendedValueMilliseconds = aggressiveRecommendedValue,
                 PotentialFalsePositiveIntervals = potentialFalsePositiveIntervals
             };
         }
@@ -792,7 +792,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
             .OrderBy(pair => pair.Key)
             .ToDictionary(pair => pair.Key, pair => pair.Value);
 
-        var (deprecatedRecommendedStart, deprecatedRecommendedEnd, recommendedValue, aggressiveRecommendedValue) =
+        var (recommendedStart, recommendedEnd, recommendedValue, aggressiveRecommendedValue) =
             issueKind == DiagnosticsIssueKind.FalseDoubleClick
                 ? BuildDoubleClickRecommendation(mergedIntervals)
                 : BuildIssueRecommendation(issueKind, mergedIntervals, collectionLimitMilliseconds);
@@ -806,8 +806,8 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
             firstObservedDay,
             lastObservedDay,
             resolvedOn,
-            deprecatedRecommendedStart,
-            deprecatedRecommendedEnd,
+            recommendedStart,
+            recommendedEnd,
             recommendedValue,
             aggressiveRecommendedValue,
             collectionLimitMilliseconds,
@@ -873,7 +873,7 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
             : null;
         // This case arises when every hold gap was set aside as a possible bounce. Only the
         // aggressive timeout remains, and the fix is flagged as needing a physical release.
-        bool holdDriftFixRequiresPhysicalRelease =
+        bool holdDropFixRequiresPhysicalRelease =
             holdIssue is { HasEnoughData: true, ErrorCount: > 0 } &&
             recommendedReleaseTimeout is null &&
             recommendedAggressiveReleaseTimeout is not null &&
@@ -899,9 +899,9 @@ public sealed class DiagnosticsService : IDiagnosticsService, IDisposable
             isReleaseTimeoutRecommendationNew ||
             isAggressiveRangeRecommendationNew ||
             isAggressiveReleaseTimeoutRecommendationNew ||
-            holdDriftFixRequiresPhysicalRelease,
+            holdDropFixRequiresPhysicalRelease,
             false,
-            holdDriftFixRequiresPhysicalRelease,
+            holdDropFixRequiresPhysicalRelease,
             false,
             recommendedRangeStart,
             recommendedRangeEnd,

@@ -11,11 +11,11 @@ public sealed class DiagnosticsChartCardItemViewModel(
 
     public ObservableCollection<DiagnosticsChartAxisMarkItemViewModel> AxisMarks { get; } = [];
 
-public ObservableCollection<DiagnosticsChartPointItemViewModel> Points { get; } = [];
+    public ObservableCollection<DiagnosticsChartPointItemViewModel> Points { get; } = [];
 
     public ObservableCollection<DiagnosticsChartDayLabelItemViewModel> DayLabels { get; } = [];
 
-public string EmptyText { get; set; } = emptyText;
+    public string EmptyText { get; set; } = emptyText;
 
     public string PathData { get; set; } = string.Empty;
 

@@ -360,7 +360,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         }
 
         var (startText, endText) = BuildDiagnosticsIssueRecommendationText(issue, recommendation);
-        var (primaryAction, primaryLabel, isAggressive, aggressiveLabel) =
+        var (primaryAction, primaryLabel, aggressiveAction, aggressiveLabel) =
             BuildDiagnosticsRecommendationButtons(issue, recommendation);
 
         return new DiagnosticsIssueItemViewModel(
@@ -376,7 +376,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             CanApplyDiagnosticsIssueRecommendation(issue.IssueKind, recommendation),
             primaryAction,
             primaryLabel,
-            isAggressive,
+            aggressiveAction,
             aggressiveLabel,
             issue.CollectionLimitMilliseconds,
             true);

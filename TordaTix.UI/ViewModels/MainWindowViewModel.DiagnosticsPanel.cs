@@ -344,7 +344,7 @@ public partial class MainWindowViewModel
         {
             case DiagnosticsIssueKind.FalseDoubleClick when target != DiagnosticsTarget.Wheel &&
                 (isSafe ? recommendation.DoubleClickRangeEndMilliseconds : recommendation.DoubleClickRangeAggressiveEndMilliseconds) is { } rangeEnd:
-                StopCalibration(button, false);
+                StopDoubleClickCalibration(button, false);
                 ApplyRecommendedButtonSettings(button, GetAppliedSettings(button) with
                 {
                     IsEnabled = true,

@@ -357,16 +357,16 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             {
                 IsExtraTickFilterEnabled = SelectedWheelExtraTickFilterEnabled,
                 IsExtraTickFilterAutomaticMode = SelectedWheelExtraTickFilterEnabled && IsSelectedWheelExtraTickAutomatic,
-                ExtraTickRangeStartMilliseconds = IsSelectedWheelExtraTickAutomatic ? 0 : Clamp((int)Math.Round(SelectedWheelExtraTickRangeStartMilliseconds), 0, 50),
+                ExtraTickRangeStartMilliseconds = IsSelectedWheelExtraTickAutomatic ? 0 : Clamp((int)Math.Round(SelectedWheelExtraTickRangeStartMilliseconds), 0, MaximumWheelExtraTickRangeMilliseconds),
                 ExtraTickRangeEndMilliseconds = IsSelectedWheelExtraTickAutomatic
                     ? _timingOptions.WheelExtraTickAutomaticThresholdMilliseconds
-                    : Clamp((int)Math.Round(SelectedWheelExtraTickRangeEndMilliseconds), 0, 50),
+                    : Clamp((int)Math.Round(SelectedWheelExtraTickRangeEndMilliseconds), 0, MaximumWheelExtraTickRangeMilliseconds),
                 IsReverseScrollFilterEnabled = SelectedWheelReverseFilterEnabled,
                 IsReverseScrollFilterAutomaticMode = SelectedWheelReverseFilterEnabled && IsSelectedWheelReverseAutomatic,
-                ReverseScrollRangeStartMilliseconds = IsSelectedWheelReverseAutomatic ? 0 : Clamp((int)Math.Round(SelectedWheelReverseRangeStartMilliseconds), 0, 100),
+                ReverseScrollRangeStartMilliseconds = IsSelectedWheelReverseAutomatic ? 0 : Clamp((int)Math.Round(SelectedWheelReverseRangeStartMilliseconds), 0, MaximumWheelReverseRangeMilliseconds),
                 ReverseScrollRangeEndMilliseconds = IsSelectedWheelReverseAutomatic
                     ? Clamp((int)Math.Round(SelectedWheelReverseRangeEndMilliseconds), 0, _timingOptions.WheelReverseAutoCalibrationMaximumThresholdMilliseconds)
-                    : Clamp((int)Math.Round(SelectedWheelReverseRangeEndMilliseconds), 0, 100)
+                    : Clamp((int)Math.Round(SelectedWheelReverseRangeEndMilliseconds), 0, MaximumWheelReverseRangeMilliseconds)
             };
 
             PersistWheelSettings(nextWheelSettings);
@@ -443,7 +443,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        StopCalibration(SelectedButtonKind, false);
+        StopDoubleClickCalibration(SelectedButtonKind, false);
         StopDragCalibration(SelectedButtonKind, false);
         var setting = CreateResetButtonSettings();
         PersistButtonSettings(SelectedButtonKind, setting);

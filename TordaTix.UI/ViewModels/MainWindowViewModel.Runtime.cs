@@ -382,7 +382,7 @@ public partial class MainWindowViewModel
         foreach (var button in _buttonStates.Keys)
         {
             var buttonSettings = settings.GetButtonSettings(button);
-            StopCalibration(button, false);
+            StopDoubleClickCalibration(button, false);
             StopDragCalibration(button, false);
             if (buttonSettings.IsEnabled && buttonSettings.IsAutomaticMode)
             {
@@ -435,7 +435,7 @@ public partial class MainWindowViewModel
     /// Ends a button's double-click run. With applyProgress its session's recommendation so far is
     /// applied; without it the samples are dropped.
     /// </summary>
-    private void StopCalibration(MouseButton button, bool applyProgress)
+    private void StopDoubleClickCalibration(MouseButton button, bool applyProgress)
     {
         if (!_doubleClickCalibrationStates.Remove(button, out var state) || _calibrationSessionService is null)
         {
@@ -485,7 +485,7 @@ public partial class MainWindowViewModel
     {
         if (!next.IsAutomaticMode)
         {
-            StopCalibration(button, false);
+            StopDoubleClickCalibration(button, false);
         }
         else if (!previous.IsAutomaticMode ||
                  previous.RangeEndMilliseconds != next.RangeEndMilliseconds ||

@@ -286,7 +286,7 @@ public partial class MainWindowViewModel
         // A double-click run keeps what its session has learned so far.
         foreach (var button in _doubleClickCalibrationStates.Keys.ToArray())
         {
-            StopCalibration(button, true);
+            StopDoubleClickCalibration(button, true);
         }
     }
 }

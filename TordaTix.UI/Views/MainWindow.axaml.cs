@@ -4,7 +4,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 using TordaTix.UI.ViewModels;
 
 namespace TordaTix.UI.Views;
@@ -84,7 +83,7 @@ public partial class MainWindow : Window
             {
                 Width = 24,
                 Height = 24,
-                Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+                Background = Brushes.Transparent,
                 CornerRadius = new CornerRadius(12)
             };
             marker.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
